@@ -1,0 +1,46 @@
+using System;
+
+namespace BradaTro.Ada.DE.Internal
+{
+    public enum GroupSortCriteria
+    {
+        ID,
+        GroupName,
+        Mail
+    }
+}
+
+namespace BradaTro.Ada.DE
+{
+    [Serializable]
+    public class Group : DTCacheExpiry, IEquatable<Group>
+    {
+        public string ID;
+        public int PrimaryGroupToken;
+        public string GroupName;
+        public string DisplayName;
+        public string Mail;
+
+        public Group()    {    }
+
+        #region IEquatable<Group> Members
+
+        /// <summary>
+        /// Equal when IDs match ignoring case and the PrimaryGroupToken values are equal; names and
+        /// mail are ignored.
+        /// </summary>
+        public bool Equals(Group other)
+        {
+            if (this == other)
+                return true;
+
+            if (string.Equals(this.ID, other.ID, StringComparison.InvariantCultureIgnoreCase) &&
+            this.PrimaryGroupToken == other.PrimaryGroupToken)
+                return true;
+
+            return false;
+        }
+
+        #endregion
+    }
+}
