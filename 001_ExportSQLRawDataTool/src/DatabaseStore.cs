@@ -11,7 +11,7 @@ namespace ExportSQLRawDataTool
     using System.Windows.Forms;
     using System.Xml.Serialization;
     using BradaTro.Ada.DE;
-    using MailSplit;
+    using BradaTro.Utilities.MailSplit;
 
     /// <summary>
     /// Database Store logic

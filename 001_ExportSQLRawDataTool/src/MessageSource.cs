@@ -10,7 +10,7 @@ using System.Linq;
 
 using BradaTro.Utilities;
 using BradaTro.Utilities.MailSplit;
-using BradaTro.Ada.DirectoryEngine;
+using BradaTro.Ada.DE;
 
 namespace ExportSQLRawDataTool
 {

@@ -72,7 +72,7 @@ namespace BradaTro.Ada.DE.Internal
             {
                 int pos;
                 if (BSearch(_list[i], _comparers[i], obj, out pos))
-                    _list[i].Insert(FindLastOf(_list[i], _comparers[i], pos), obj);
+                    _list[i].Insert(FindLastOf(_list[i], _comparers[i], pos) + 1, obj);
                 else
                     _list[i].Insert(pos, obj);
             }
