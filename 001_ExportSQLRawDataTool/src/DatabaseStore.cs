@@ -176,13 +176,13 @@ namespace ExportSQLRawDataTool
                 UpdateUsersDictionaryFromLDAP(ldapUsersInformation, progress);
 
                 Trace.WriteLine("ExportMessageSourcesToBixFiles: updated information from AD on MA owners ", CAT);
-                // The message count is taken before export, so messages added meanwhile can push
-                // progress past the scale.
-                progress.UpdateProgressScale(CountMessageSources());
-
                 // Marks the directory lookup phase as finished using the old scale before message
                 // progress starts at 0.
                 progress.NotifyProgress(countOwners);
+
+                // The message count is taken before export, so messages added meanwhile can push
+                // progress past the scale.
+                progress.UpdateProgressScale(CountMessageSources());
 
                 // process the messages on the database
                 ProcessAllMessageSources(progress);
@@ -191,8 +191,7 @@ namespace ExportSQLRawDataTool
             }
             catch (Exception ex)
             {
-                // The message says GetDatabases, but the failure comes from this export method.
-                Trace.WriteLine("Error: GetDatabases: " + ex, CAT);
+                Trace.WriteLine("Error: ExportMessageSourcesToBixFiles: " + ex, CAT);
                 throw;
             }
 
@@ -301,9 +300,6 @@ namespace ExportSQLRawDataTool
         /// </summary>
         private void ProcessAllMessageSources(ExportProgress progress)
         {
-            // Sets TempPath in the in-memory AppSettings for this process only, before any
-            // MessageSource runs.
-            ConfigurationManager.AppSettings["TempPath"] = Path.GetTempPath();
             Trace.WriteLine("ProcessAllMessageSources>>", CAT);
 
             // Two connections are used because the main reader keeps messageConnection busy while

@@ -13,7 +13,7 @@ namespace ExportSQLRawDataTool
         /// Category tag passed to every Trace.WriteLine in this form, so log lines from here are
         /// grouped under this name.
         /// </summary>
-        private const string CAT = "ConnectionManager";
+        private const string CAT = "MainForm";
 
         private DatabaseStore databaseStore;
         private string lastSelectedPath = "";
@@ -446,7 +446,7 @@ namespace ExportSQLRawDataTool
         /// If the path already contains the database name beyond the first characters, the path up
         /// to the name is remembered and "Binary" is appended when missing after it. Otherwise
         /// "&lt;path&gt;\&lt;db&gt;\Binary" is used when that folder exists, else the path as
-        /// given. The autocomplete argument is not read.
+        /// given. Without autocomplete the path is used exactly as given.
         /// </summary>
         private void UpdateSQLFSSettings(string sqlFSSelectedPath, bool autocomplete)
         {
@@ -460,7 +460,7 @@ namespace ExportSQLRawDataTool
                 // Cuts before the separator that precedes the name. Example: "E:\FS\Sales\Binary"
                 // with db "Sales" remembers "E:\FS".
                 lastSelectedSQLFSPath = lastSelectedSQLFSPath.Substring(0, selectFSButtondbIndex - 1);
-                if (sqlFSSelectedPath.IndexOf(binaryFolder, selectFSButtondbIndex + comboDbs.Text.Length) == -1)
+                if (autocomplete && sqlFSSelectedPath.IndexOf(binaryFolder, selectFSButtondbIndex + comboDbs.Text.Length) == -1)
                 {
                     sqlFSSelectedPath = Path.Combine(sqlFSSelectedPath, binaryFolder);
                 }
@@ -468,7 +468,7 @@ namespace ExportSQLRawDataTool
             }
             else
             {
-                if (Directory.Exists(Path.Combine(sqlFSSelectedPath, comboDbs.Text)) && Directory.Exists(Path.Combine(sqlFSSelectedPath, comboDbs.Text, binaryFolder)))
+                if (autocomplete && Directory.Exists(Path.Combine(sqlFSSelectedPath, comboDbs.Text)) && Directory.Exists(Path.Combine(sqlFSSelectedPath, comboDbs.Text, binaryFolder)))
                 {
                     databaseStore.DatabaseConfiguration.SQLFSFolder = Path.Combine(sqlFSSelectedPath, comboDbs.Text, binaryFolder);
                 }

@@ -619,6 +619,11 @@ namespace ExportSQLRawDataTool
 						}
 					}
 				}
+				// a bare address has neither: "email@address"
+				if (email.IndexOf("<") == -1 && email.IndexOf("\"") == -1)
+				{
+					extractedEmail = email;
+				}
 
 				// email address may have some spaces trim them out
 				string finalEmailAdress = extractedEmail.Trim().ToLower();

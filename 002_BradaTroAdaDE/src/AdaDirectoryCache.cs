@@ -182,7 +182,7 @@ namespace BradaTro.Ada.DE
         }
 
         /// <summary>
-        /// Returns the same instance on every later call once one exists.
+        /// Returns the same instance on every later call once one exists, until it is disposed.
         /// </summary>
         public static AdaDirectoryCache CreateInstance()
         {
@@ -1328,6 +1328,8 @@ namespace BradaTro.Ada.DE
             // The event is closed only after the thread has stopped or been aborted, so the thread
             // does not wait on a closed handle.
             this._evStop.Close();
+            // The next CreateInstance builds a new cache instead of returning this disposed one.
+            AdaDirectoryCache._instance = null;
 
             Trace.WriteLine("Cleanup thread stopped, disposal complete", this.CAT);
         }
