@@ -473,13 +473,20 @@ class CountExpr : Expr
     public int Count(Scope scope, List<object[][]> rows) => rows.Count(r => argument == null || argument.Evaluate(scope, r) != null);
 }
 
-class Comparison : Expr
+/// <summary>
+/// A condition used as a value is a bit.
+/// </summary>
+abstract class Condition : Expr
+{
+    public override object Evaluate(Scope scope, object[][] row) => Test(scope, row);
+    public override SqlType TypeOf(Scope scope) => SqlType.Bit;
+}
+
+class Comparison : Condition
 {
     readonly string op;
     readonly Expr left, right;
     public Comparison(string op, Expr left, Expr right) { this.op = op; this.left = left; this.right = right; }
-    public override object Evaluate(Scope scope, object[][] row) => Test(scope, row);
-    public override SqlType TypeOf(Scope scope) => SqlType.Bit;
 
     public override bool? Test(Scope scope, object[][] row)
     {
@@ -492,13 +499,11 @@ class Comparison : Expr
     }
 }
 
-class Logical : Expr
+class Logical : Condition
 {
     readonly bool isAnd;
     readonly Expr left, right;
     public Logical(bool isAnd, Expr left, Expr right) { this.isAnd = isAnd; this.left = left; this.right = right; }
-    public override object Evaluate(Scope scope, object[][] row) => Test(scope, row);
-    public override SqlType TypeOf(Scope scope) => SqlType.Bit;
 
     public override bool? Test(Scope scope, object[][] row)
     {
@@ -508,14 +513,12 @@ class Logical : Expr
     }
 }
 
-class InList : Expr
+class InList : Condition
 {
     readonly Expr value;
     readonly List<Expr> list;
     readonly bool negated;
     public InList(Expr value, List<Expr> list, bool negated) { this.value = value; this.list = list; this.negated = negated; }
-    public override object Evaluate(Scope scope, object[][] row) => Test(scope, row);
-    public override SqlType TypeOf(Scope scope) => SqlType.Bit;
 
     public override bool? Test(Scope scope, object[][] row)
     {

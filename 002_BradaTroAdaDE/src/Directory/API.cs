@@ -1,3 +1,5 @@
+// Replacement for the directory service's client assembly (LANDETRO.Directory.*), which is not
+// available here: written from its callers in this library, members they call only.
 using System.ServiceModel;
 using LANDETRO.Directory.WCF;
 
