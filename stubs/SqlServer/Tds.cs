@@ -217,6 +217,10 @@ public class TdsConnection
         int start = BitConverter.ToInt32(body, 0); // ALL_HEADERS length
         string sql = Encoding.Unicode.GetString(body, start, body.Length - start);
         var results = Execute(sql, new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase));
+        if (results.Count == 0)
+        {
+            results.Add(new DoneResult()); // an empty batch is still answered
+        }
         WriteResults(reply, results, 0xFD, true);
     }
 
