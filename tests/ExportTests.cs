@@ -194,6 +194,58 @@ INSERT INTO arc VALUES (1234567890, 1), (1234567891, 1);
             Assert.Equal(5, Files("Archive").Count);
         }
 
+        /// <summary>
+        /// Runs an export in an application domain of its own, so that it reads another
+        /// configuration file.
+        /// </summary>
+        public class IsolatedExport : MarshalByRefObject
+        {
+            public int BatchFolders(string server, string destination)
+            {
+                var store = new DatabaseStore();
+                store.DestinationFolder = destination;
+                store.Connection = new ConnectionManager(server, "", false, ExportFixture.User, ExportFixture.Password);
+                store.Connection.ActiveDatabase = "Archive";
+                store.ExportMessageSourcesToBixFiles(new ExportProgress(new ToolStripProgressBar(), new ToolStripStatusLabel()));
+                return Directory.GetDirectories(destination).Length;
+            }
+        }
+
+        [Fact]
+        public void SettingsThatAreMissingOrNotNumbersKeepTheirDefaults()
+        {
+            string config = Path.Combine(work, "export.config");
+            File.WriteAllText(config, "<configuration><appSettings><add key=\"FolderBatchSize\" value=\"many\" /></appSettings></configuration>");
+            var setup = new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config };
+            AppDomain domain = AppDomain.CreateDomain("settings", null, setup);
+            try
+            {
+                var export = (IsolatedExport)domain.CreateInstanceAndUnwrap(typeof(IsolatedExport).Assembly.FullName, typeof(IsolatedExport).FullName);
+                // All five messages fit in one folder of the default 5000.
+                Assert.Equal(1, export.BatchFolders(sql.Server, Path.Combine(work, "Archive")));
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
+        [Fact]
+        public void AReportLineThatCannotBeWrittenKeepsTheEarlierLines()
+        {
+            string path = Path.Combine(work, "report.txt");
+            var report = new ExportReport(path);
+            report.WriteReportLine("first");
+            report.CloseReport();
+            // The closed writer throws, and the report is opened again for the error text.
+            report.WriteReportLine("second");
+            report.CloseReport();
+
+            string[] lines = File.ReadAllLines(path);
+            Assert.Equal(2, lines.Length);
+            Assert.EndsWith(", first", lines[0]);
+        }
+
         [Fact]
         public void ASecondExportWithoutOwnersReportsNoError()
         {

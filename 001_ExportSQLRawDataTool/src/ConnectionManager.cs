@@ -38,13 +38,12 @@ namespace ExportSQLRawDataTool
             // determine connection timeout
             String sTimeout = ConfigurationManager.AppSettings["CommandTimeout"];
 
-            // AppSettings returns null for a missing key, so an absent CommandTimeout entry throws
-            // here rather than falling back to 600.
-            if (sTimeout.Length > 0)
+            // A missing or non-numeric CommandTimeout keeps 600; TryParse would write 0, which
+            // means no time limit.
+            Int32 parsedTimeout;
+            if (!String.IsNullOrEmpty(sTimeout) && Int32.TryParse(sTimeout, out parsedTimeout))
             {
-                // TryParse writes 0 into timeout when the text is not a number, and a
-                // CommandTimeout of 0 means no time limit.
-                Int32.TryParse(sTimeout, out timeout);
+                timeout = parsedTimeout;
             }
 
             this.sqlConnstrBuilder = new SqlConnectionStringBuilder();

@@ -51,21 +51,19 @@ namespace ExportSQLRawDataTool
             // determine connection timeout
             String sTimeout = ConfigurationManager.AppSettings["CommandTimeout"];
 
-            // A missing CommandTimeout key gives null and throws here, so the constructor fails
-            // without that setting.
-            if (sTimeout.Length > 0)
+            // A missing or non-numeric setting keeps its default, here and below.
+            Int32 parsedValue;
+            if (!String.IsNullOrEmpty(sTimeout) && Int32.TryParse(sTimeout, out parsedValue))
             {
-                Int32.TryParse(sTimeout, out timeout);
+                timeout = parsedValue;
             }
 
             // determine folder batch size
             String sFolderBatch = ConfigurationManager.AppSettings["FolderBatchSize"];
 
-            if (sFolderBatch.Length > 0)
+            if (!String.IsNullOrEmpty(sFolderBatch) && Int32.TryParse(sFolderBatch, out parsedValue))
             {
-                // A non-number here sets the batch size to 0, so every message then gets its own
-                // new folder.
-                Int32.TryParse(sFolderBatch, out exportedFolderBatch);
+                exportedFolderBatch = parsedValue;
             }
         }
 
@@ -264,9 +262,21 @@ namespace ExportSQLRawDataTool
 
                             MAUser mailArchiveOwner = currentOwner.Value;
 
-                            // adUserInfo is used without a null check; a SID not found ends all
+                            // A SID the directory does not hold is reported and skipped, so the
+                            // other owners are still looked up; any other failure ends all
                             // lookups and is reported once through the catch.
-                            BradaTro.Ada.DE.Person adUserInfo = ldapCache.GetUserInfoByID(mailArchiveOwner.UserSID);
+                            BradaTro.Ada.DE.Person adUserInfo;
+                            try
+                            {
+                                adUserInfo = ldapCache.GetUserInfoByID(mailArchiveOwner.UserSID);
+                            }
+                            catch (System.DirectoryServices.DirectoryServicesCOMException ex)
+                            {
+                                Trace.WriteLine(String.Format("Error: UpdateUsersDictionaryFromLDAP: owner {0}: {1}", mailArchiveOwner.UserId, ex.Message), CAT);
+                                this.ErrorsEncountered.Add(string.Format("{0}: {1}", Properties.Resources.ActiveDirectory, ex.Message));
+                                progress.NotifyProgress(++i);
+                                continue;
+                            }
 
                             // Primary mail is preferred; otherwise the first proxy address;
                             // otherwise Email stays empty.
@@ -279,9 +289,8 @@ namespace ExportSQLRawDataTool
                                 mailArchiveOwner.Email = adUserInfo.ProxyEmails[0];
                             }
                             Trace.WriteLine(String.Format("UpdateUsersDictionaryFromLDAP: update owner {0} info, email: {1}", mailArchiveOwner.UserId, mailArchiveOwner.Email), CAT);
-                            // Reports the count before this owner is added, so the last call shows
-                            // owners minus one.
-                            progress.NotifyProgress(i++);
+                            // Reports the count of owners looked up so far, this one included.
+                            progress.NotifyProgress(++i);
                         }
                     }
                 }
@@ -303,12 +312,12 @@ namespace ExportSQLRawDataTool
             Trace.WriteLine("ProcessAllMessageSources>>", CAT);
 
             // Two connections are used because the main reader keeps messageConnection busy while
-            // per-message queries run; masterConnection is not wrapped in using and is never
-            // closed.
+            // per-message queries run; both are disposed when the export ends.
             SqlConnection masterConnection = new SqlConnection(this.Connection.ConnectionString);
             masterConnection.Open();
 
             // open another connection to overcome this restiction
+            using (masterConnection)
             using (SqlConnection messageConnection = new SqlConnection(this.Connection.ConnectionString))
             {
                 messageConnection.Open();

@@ -74,8 +74,9 @@ namespace ExportSQLRawDataTool
                 }
                 catch (Exception ex)
                 {
-                    // reset stream
-                    streamWriter = new StreamWriter(path);
+                    // reset stream, appending so the lines already written are kept
+                    try { streamWriter.Dispose(); } catch (Exception) { }
+                    streamWriter = new StreamWriter(path, true);
                     streamWriter.WriteLine(ex.Message);
                     streamWriter.AutoFlush = true;
                 }

@@ -68,8 +68,8 @@ namespace ExportSQLRawDataTool
 
         /// <summary>
         /// ExportProcess runs on the UI thread, so a second click can only be handled through the
-        /// DoEvents calls made during it. Such a click sets AbortExport, and the outer call then
-        /// resets the flag and button text once the export returns.
+        /// DoEvents calls made during it. Such a click sets AbortExport and returns, and the outer
+        /// call then resets the flag and button text once the export returns.
         /// </summary>
         private void exportRawDataButton_Click(object sender, EventArgs e)
         {
@@ -83,6 +83,8 @@ namespace ExportSQLRawDataTool
             {
                 ButtonUpdateActionText(exporting);
                 CancelExport();
+                // The running export's own call resets the flag and text once it returns.
+                return;
             }
             exporting = false;
             ButtonUpdateActionText(exporting);
@@ -331,6 +333,8 @@ namespace ExportSQLRawDataTool
                 {
                     DisplayMessageBoxError(string.Format(Resources.SelectSQLErrorMessage, ex.Message));
                 }
+                // The new connection replaced the old one, so export follows its test result.
+                UpdateUIControls();
             }
             else
             {
@@ -500,12 +504,16 @@ namespace ExportSQLRawDataTool
 
         /// <summary>
         /// Upgrade carries user settings over from an earlier application version before Reload
-        /// reads them.
+        /// reads them; it runs once per version, as UpgradeRequired is saved as false.
         /// </summary>
         private void LoadSavedSettings()
         {
-            ExportSQLRawDataTool.Properties.Settings.Default.Upgrade();
+            if (ExportSQLRawDataTool.Properties.Settings.Default.UpgradeRequired)
+            {
+                ExportSQLRawDataTool.Properties.Settings.Default.Upgrade();
+            }
             ExportSQLRawDataTool.Properties.Settings.Default.Reload();
+            ExportSQLRawDataTool.Properties.Settings.Default.UpgradeRequired = false;
             string lastSelectedDatabase = ExportSQLRawDataTool.Properties.Settings.Default.SQLDatabase;
 
             if (ExportSQLRawDataTool.Properties.Settings.Default.SQLServer.Length > 0)

@@ -33,8 +33,7 @@ namespace ExportSQLRawDataTool
 		bool isCompressedData;
 		int itemType;
 		/// <summary>
-		/// Stays set once filled by AddLandeTroBCCToEmlStream and is never cleared here, so a
-		/// reused instance carries the previous message's line forward unless it is rebuilt.
+		/// Filled by AddLandeTroBCCToEmlStream; ProcessEMLSource clears it for each message.
 		/// </summary>
 		string mimeLandetroBCC = "";
 		DatabaseConfiguration configuration;
@@ -275,6 +274,9 @@ namespace ExportSQLRawDataTool
 		string ProcessEMLSource() 
 		{
 			string result = "";
+			// Owners and the BCC line of a previous message on this instance do not carry over.
+			ownersToExport.Clear();
+			mimeLandetroBCC = "";
 
 			Dictionary<string,string> mimeDictionary = CreateMimeDictionaryFromStream();
 			// Only non-blank values count; a header present with an empty value is treated as
@@ -681,8 +683,8 @@ namespace ExportSQLRawDataTool
 			foreach(KeyValuePair<string,MAUser> owner in ownersToExport.ToList<KeyValuePair<string,MAUser>>())
 			{
 				bool isAnActualReciepient = false;
-				// Compares the lower-cased address to the key; keys added from type 5 recipients
-				// are not lower-cased, so mixed-case ones never match here.
+				// Compares the lower-cased address to the key, which MAUser.Email stores
+				// lower-cased.
 				foreach (MessageAddress ma in dbAllAddresses.FindAll(delegate(MessageAddress address) {return address.Email.ToLower() == owner.Key;}))
 				{
 					if (ma.Type != 5) //5 = owners

@@ -90,7 +90,16 @@ namespace ExportSQLRawDataTool
         /// </summary>
         public void WorkThreadLoadServers()
         {
-            List<string> newServerNames = ConnectionManager.GetServers();
+            List<string> newServerNames = new List<string>();
+            try
+            {
+                newServerNames = ConnectionManager.GetServers();
+            }
+            catch (Exception)
+            {
+                // Already traced by GetServers; an uncaught exception here would end the program,
+                // so the list stays empty.
+            }
             lock (servers)
             {
                 servers.Clear();
@@ -98,7 +107,14 @@ namespace ExportSQLRawDataTool
             }
             if ((this.LoadCompleted != null) && (Visible && (!IsDisposed)))
             {
-                Invoke(LoadCompleted, new object[] { this, null });
+                try
+                {
+                    Invoke(LoadCompleted, new object[] { this, null });
+                }
+                catch (InvalidOperationException)
+                {
+                    // The form closed between the check above and the Invoke.
+                }
             }
         }
         
