@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using BradaTro.Ada.DE;
 using BradaTro.Ada.DE.Internal;
@@ -96,6 +97,19 @@ namespace Security.Tests
         {
             var list = Memberships();
             Assert.Throws<InvalidEnumeratorException>(() => list.ActiveList = PersonSortCriteria.Mail);
+        }
+
+        [Fact]
+        public void GroupsLoadedSeparatelyWithTheSameIdAreOneGroupInASet()
+        {
+            var groups = new HashSet<Group>
+            {
+                new Group { ID = "ABC", PrimaryGroupToken = 5 },
+                new Group { ID = "abc", PrimaryGroupToken = 5 },
+                new Group { ID = "abc", PrimaryGroupToken = 6 },
+            };
+
+            Assert.Equal(2, groups.Count);
         }
     }
 }

@@ -50,6 +50,7 @@ namespace BradaTro.Ada.DE
         // expiry time for Persons in PersonsDeletedCache
 
         private static AdaDirectoryCache _instance = null;
+        private static readonly object _instanceLock = new object();
 
         private IAdaEngine _engine = null;
 
@@ -186,9 +187,13 @@ namespace BradaTro.Ada.DE
         /// </summary>
         public static AdaDirectoryCache CreateInstance()
         {
-            if (null == AdaDirectoryCache._instance)
+            // Under the lock, so concurrent first calls build one instance and one cleanup thread.
+            lock (_instanceLock)
             {
-                AdaDirectoryCache._instance = new AdaDirectoryCache();
+                if (null == AdaDirectoryCache._instance)
+                {
+                    AdaDirectoryCache._instance = new AdaDirectoryCache();
+                }
             }
 
             return AdaDirectoryCache._instance;
@@ -246,6 +251,17 @@ namespace BradaTro.Ada.DE
                             // kinds of membership go with them. That way no relation points at a
                             // person who is missing from personCache.
                             RemoveEmailsForPerson(p.ID);
+                            // A group that loses this member's row no longer lists all its members,
+                            // so all of its rows go and GetGroupMembers asks the engine again.
+                            List<string> groupsOfPerson = new List<string>();
+                            foreach (int i in this.personGroupCache.FindIndexes<String>(PersonGroupMembershipSortCriteria.PersonID, this._comparePG_PersonID, p.ID))
+                            {
+                                groupsOfPerson.Add(this.personGroupCache.GetObject(PersonGroupMembershipSortCriteria.PersonID, i).GroupID);
+                            }
+                            foreach (string groupID in groupsOfPerson)
+                            {
+                                this.RemoveFromPersonGroupCache(this.personGroupCache, PersonGroupMembershipSortCriteria.GroupID, this._comparePG_GroupID, groupID);
+                            }
                             // remove membersips also, inclusive of all lookups (including members in a group)
                             this.RemoveFromPersonGroupCache(this.personGroupCache, PersonGroupMembershipSortCriteria.PersonID, this._comparePG_PersonID, p.ID);
                             this.RemoveFromPersonGroupCache(this.personNotInGroupCache, PersonGroupMembershipSortCriteria.PersonID, this._comparePG_PersonID, p.ID);
@@ -664,8 +680,8 @@ namespace BradaTro.Ada.DE
             Trace.WriteLine(String.Format("GetGroupMembers: members resolved[{0}]", pMembers.Length), this.CAT);
 
             // A group with no members adds no rows, so an empty group always goes back to the
-            // engine on the next call.
-            if (pMembers.Length > 0)
+            // engine on the next call; a disabled cache stores no rows at all.
+            if (pMembers.Length > 0 && !this._cacheDisabled)
             {
                 Trace.WriteLine("GetGroupMembers: adding to cache...", this.CAT);
                 try
@@ -901,8 +917,9 @@ namespace BradaTro.Ada.DE
                     Trace.WriteLine(String.Format("GetUserInfoByID: Added user with [{0}] to person deleted cache...", sID), this.CAT);
                     // The entry carries only the ID, so it can match only lookups by ID. Later
                     // GetUserInfoByID calls for this ID throw before reaching the engine, until
-                    // cleanup drops the entry after expiryTimePersonsDeleted.
-                    personDeletedCache.Add(new Person() { ID = sID });
+                    // cleanup drops the entry after expiryTimePersonsDeleted. Like every cache
+                    // write it takes the writer lock, and a disabled cache stores nothing.
+                    this.UsingWriterLock(() => { if (!this._cacheDisabled) personDeletedCache.Add(new Person() { ID = sID }); });
                 }
 
                 throw;
@@ -1128,7 +1145,8 @@ namespace BradaTro.Ada.DE
                 {
                     // Negative answers are cached per pair. Positive ones are not stored as a
                     // single pair; instead the whole group's members are loaded below.
-                    Action addPersonNotInGroupCache = () => { this.personNotInGroupCache.Add(new PersonGroupMembership(sUserID, sGroupID)); };
+                    // A disabled cache stores nothing, as in the Add helpers.
+                    Action addPersonNotInGroupCache = () => { if (!this._cacheDisabled) this.personNotInGroupCache.Add(new PersonGroupMembership(sUserID, sGroupID)); };
                     this.UsingWriterLock(addPersonNotInGroupCache);
                     Trace.WriteLine("IsUserInGroup: adding to not found membership", this.CAT);
                 }

@@ -17,6 +17,7 @@ namespace BradaTro.Ada.DE
         // string -> domainname
         // value -> DC= notation
         private static NameValueCollection _domaincache = new NameValueCollection();
+        private static readonly object _domaincacheLock = new object();
         private string category;
         private bool useLDAP;
         private string prefix = "GC:/";
@@ -903,7 +904,8 @@ namespace BradaTro.Ada.DE
         {
             Trace.WriteLine("GetDomainsList: >>", Category);
 
-            lock (_domaincache)
+            // The lock is on a fixed object, as _domaincache itself is replaced below.
+            lock (_domaincacheLock)
             {
                 if (_domaincache.Count > 0)
                 {
@@ -914,7 +916,8 @@ namespace BradaTro.Ada.DE
                     {
                         Trace.WriteLine("GetDomainsList: using cache <<", Category);
 
-                        return _domaincache;
+                        // A copy, so the Clear on a later refresh cannot empty it.
+                        return new NameValueCollection(_domaincache);
                     }
                 }
 
@@ -950,8 +953,8 @@ namespace BradaTro.Ada.DE
                     _domaincachestamp = DateTime.Now;
 
                     _domaincache.Clear();
-                    // The static field is replaced, not refilled, under the lock. A collection
-                    // already handed out to an earlier caller is emptied by Clear, though.
+                    // The static field is replaced, not refilled, under the lock. Callers get copies,
+                    // so the Clear does not empty a collection already handed out.
                     _domaincache = retValues;
 
                     Trace.WriteLine("GetDomainsList: saved to cache", Category);
@@ -967,7 +970,7 @@ namespace BradaTro.Ada.DE
                 // If the directory read fails, an empty collection is returned and the old cache
                 // is left in place. Because the stamp is not updated, the next call tries the read
                 // again.
-                return retValues;
+                return new NameValueCollection(retValues);
             }
         }
 

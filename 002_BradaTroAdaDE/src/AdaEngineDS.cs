@@ -122,7 +122,8 @@ namespace BradaTro.Ada.DE
                 // pages of 1000.
                 searcher.PageSize = 1000;
 
-                foreach (SearchResult r in searcher.FindAll())
+                using (SearchResultCollection results = searcher.FindAll())
+                foreach (SearchResult r in results)
                 {
                     Dictionary<string, string> v = new Dictionary<string, string>();
 

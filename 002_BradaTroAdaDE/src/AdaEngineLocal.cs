@@ -115,11 +115,15 @@ namespace BradaTro.Ada.DE
 			try
 			{
 				Person tmp = new Person();
-				tmp.Mail = sEmail;
-				// BinarySearch depends on the sort done in LoadData with the same comparer. Stored
-				// mail is lowercased but sEmail is not, so a mixed-case query can miss. With
-				// duplicate addresses, only one of them is returned.
-				index = _persons.BinarySearch(tmp,new PersonComparer());
+				// Lowercased as the stored mail is.
+				tmp.Mail = sEmail.ToLower();
+				// BinarySearch depends on the sort done in LoadData with the same comparer, so it
+				// waits under the lock for a load still running. With duplicate addresses, only one
+				// of them is returned.
+				lock(_persons)
+				{
+					index = _persons.BinarySearch(tmp,new PersonComparer());
+				}
 			}
 			catch(Exception ex)
 			{
@@ -179,13 +183,15 @@ namespace BradaTro.Ada.DE
 				System.Diagnostics.Trace.WriteLine("GetGCRoot", _cat);
 				// "GC:" enumerates global catalog roots; the first child is taken as the search
 				// root.
-				DirectoryEntry dn = new DirectoryEntry("GC:");
-				IEnumerator ie = dn.Children.GetEnumerator();
-				// If there are no children, Current throws, and the error is wrapped below.
-				ie.MoveNext();
-				DirectoryEntry result = (DirectoryEntry) ie.Current;
-				dn.Dispose();
-				return result;
+				using (DirectoryEntry dn = new DirectoryEntry("GC:"))
+				{
+					IEnumerator ie = dn.Children.GetEnumerator();
+					// If there are no children, Current throws, and the error is wrapped below.
+					ie.MoveNext();
+					DirectoryEntry result = (DirectoryEntry) ie.Current;
+					dn.Dispose();
+					return result;
+				}
 			}
 			catch (Exception ex)
 			{
@@ -217,6 +223,7 @@ namespace BradaTro.Ada.DE
 							searcher.PageSize = 100;							
 							
 						
+							using (searcher)
 							using (SearchResultCollection res = searcher.FindAll())
 							{
 
@@ -245,6 +252,8 @@ namespace BradaTro.Ada.DE
 						catch(Exception ex)
 						{
 							System.Diagnostics.Trace.WriteLine(string.Format("ERROR: LoadData: failed to fill data[{0}]", ex.Message), _cat);
+							// A partial, unsorted list is dropped, so the next call loads again.
+							_persons.Clear();
 							throw;
 						}
 
@@ -270,6 +279,10 @@ namespace BradaTro.Ada.DE
 
         public void Dispose()
         {
+            if (_searchRoot != null)
+            {
+                _searchRoot.Dispose();
+            }
             System.Diagnostics.Trace.WriteLine("AdaEngineLocal: disposed", _cat);
         }
     }

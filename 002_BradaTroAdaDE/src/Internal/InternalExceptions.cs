@@ -66,10 +66,12 @@ namespace BradaTro.Ada.DE.Internal
         #region IEnumerable<int> Members
 
         /// <summary>
-        /// For the empty range (-1, -1) this still yields -1 once; check Count before enumerating.
+        /// The empty range (-1, -1) yields nothing, as Count reports 0.
         /// </summary>
         public IEnumerator<int> GetEnumerator()
         {
+            if (_start == MultipleIndexedList<int>.NotFound)
+                yield break;
             for (int i = _start; i <= _end; ++i)
                 yield return i;
         }
