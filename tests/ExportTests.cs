@@ -105,10 +105,14 @@ INSERT INTO arc VALUES (1234567890, 1), (1234567891, 1);
         /// </summary>
         private DatabaseStore Export(string database, string fileStoreFolder = null)
         {
-            var connection = sql.Connect();
+            return Export(sql.Connect(), Path.Combine(work, database), database, fileStoreFolder);
+        }
+
+        private static DatabaseStore Export(ConnectionManager connection, string destination, string database, string fileStoreFolder)
+        {
             connection.TestConnection();
             var store = new DatabaseStore();
-            store.DestinationFolder = Path.Combine(work, database);
+            store.DestinationFolder = destination;
             store.DatabaseConfiguration.ActiveSQLFSType = fileStoreFolder != null;
             store.DatabaseConfiguration.SQLFSFolder = fileStoreFolder;
             store.AbortExport = false;
@@ -202,11 +206,7 @@ INSERT INTO arc VALUES (1234567890, 1), (1234567891, 1);
         {
             public int BatchFolders(string server, string destination)
             {
-                var store = new DatabaseStore();
-                store.DestinationFolder = destination;
-                store.Connection = new ConnectionManager(server, "", false, ExportFixture.User, ExportFixture.Password);
-                store.Connection.ActiveDatabase = "Archive";
-                store.ExportMessageSourcesToBixFiles(new ExportProgress(new ToolStripProgressBar(), new ToolStripStatusLabel()));
+                Export(new ConnectionManager(server, "", false, ExportFixture.User, ExportFixture.Password), destination, "Archive", null);
                 return Directory.GetDirectories(destination).Length;
             }
         }

@@ -41,7 +41,7 @@ namespace ExportSQLRawDataTool
             // A missing or non-numeric CommandTimeout keeps 600; TryParse would write 0, which
             // means no time limit.
             Int32 parsedTimeout;
-            if (!String.IsNullOrEmpty(sTimeout) && Int32.TryParse(sTimeout, out parsedTimeout))
+            if (Int32.TryParse(sTimeout, out parsedTimeout))
             {
                 timeout = parsedTimeout;
             }

@@ -53,7 +53,7 @@ namespace ExportSQLRawDataTool
 
             // A missing or non-numeric setting keeps its default, here and below.
             Int32 parsedValue;
-            if (!String.IsNullOrEmpty(sTimeout) && Int32.TryParse(sTimeout, out parsedValue))
+            if (Int32.TryParse(sTimeout, out parsedValue))
             {
                 timeout = parsedValue;
             }
@@ -61,7 +61,7 @@ namespace ExportSQLRawDataTool
             // determine folder batch size
             String sFolderBatch = ConfigurationManager.AppSettings["FolderBatchSize"];
 
-            if (!String.IsNullOrEmpty(sFolderBatch) && Int32.TryParse(sFolderBatch, out parsedValue))
+            if (Int32.TryParse(sFolderBatch, out parsedValue))
             {
                 exportedFolderBatch = parsedValue;
             }

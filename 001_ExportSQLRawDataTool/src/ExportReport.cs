@@ -75,7 +75,7 @@ namespace ExportSQLRawDataTool
                 catch (Exception ex)
                 {
                     // reset stream, appending so the lines already written are kept
-                    try { streamWriter.Dispose(); } catch (Exception) { }
+                    CloseReport();
                     streamWriter = new StreamWriter(path, true);
                     streamWriter.WriteLine(ex.Message);
                     streamWriter.AutoFlush = true;

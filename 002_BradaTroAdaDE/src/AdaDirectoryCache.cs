@@ -253,14 +253,10 @@ namespace BradaTro.Ada.DE
                             RemoveEmailsForPerson(p.ID);
                             // A group that loses this member's row no longer lists all its members,
                             // so all of its rows go and GetGroupMembers asks the engine again.
-                            List<string> groupsOfPerson = new List<string>();
-                            foreach (int i in this.personGroupCache.FindIndexes<String>(PersonGroupMembershipSortCriteria.PersonID, this._comparePG_PersonID, p.ID))
+                            // FindMultiple returns a copy, so the removals do not disturb it.
+                            foreach (PersonGroupMembership membership in this.personGroupCache.FindMultiple<String>(PersonGroupMembershipSortCriteria.PersonID, this._comparePG_PersonID, p.ID))
                             {
-                                groupsOfPerson.Add(this.personGroupCache.GetObject(PersonGroupMembershipSortCriteria.PersonID, i).GroupID);
-                            }
-                            foreach (string groupID in groupsOfPerson)
-                            {
-                                this.RemoveFromPersonGroupCache(this.personGroupCache, PersonGroupMembershipSortCriteria.GroupID, this._comparePG_GroupID, groupID);
+                                this.RemoveFromPersonGroupCache(this.personGroupCache, PersonGroupMembershipSortCriteria.GroupID, this._comparePG_GroupID, membership.GroupID);
                             }
                             // remove membersips also, inclusive of all lookups (including members in a group)
                             this.RemoveFromPersonGroupCache(this.personGroupCache, PersonGroupMembershipSortCriteria.PersonID, this._comparePG_PersonID, p.ID);
