@@ -1,4 +1,4 @@
-// Stand-in for the COM MIME component whose interfaces 003_LANDETROMimeCOM declares: there is no
+// Stand-in for the COM MIME component whose interfaces LANDETRO.MimeCOM declares: there is no
 // COM here, so these classes implement IMimeEntity and IHeaderField over a message parsed by
 // MimeKit. Not the component itself.
 namespace LANDETRO.MimeCOM
