@@ -127,7 +127,7 @@ namespace BradaTro.Ada.DE
                 Trace.WriteLine("AdaCache: TTL for deleted persons cache: " + expiryTimePersonsDeleted, this.CAT);
                 // If choosing the engine throws, the catch below falls back to AdaEngineADDS, so
                 // _engine is never left null.
-                this._engine = CacheFactory();
+                this._engine = CreateEngine();
             }
             catch (Exception ex)
             {
@@ -137,8 +137,8 @@ namespace BradaTro.Ada.DE
 
             // Only the text "true", in any case, disables caching. Any other value or a missing
             // key leaves the cache on.
-            string ADACache2Disabled = ConfigurationManager.AppSettings["ADACache2Disabled"];
-            if (ADACache2Disabled != null && ADACache2Disabled.Equals("true", StringComparison.InvariantCultureIgnoreCase))
+            string cacheDisabledSetting = ConfigurationManager.AppSettings["ADACache2Disabled"];
+            if (cacheDisabledSetting != null && cacheDisabledSetting.Equals("true", StringComparison.InvariantCultureIgnoreCase))
             {
                 this._cacheDisabled = true;
                 Trace.WriteLine("AdaCache: Cache2 DISABLED!", this.CAT);
@@ -154,13 +154,13 @@ namespace BradaTro.Ada.DE
         /// GFIDS is used only when the registry value Enabled under the configured key converts to
         /// true. A missing value defaults to 0, which selects ADDS.
         /// </summary>
-        private IAdaEngine CacheFactory()
+        private IAdaEngine CreateEngine()
         {
             IAdaEngine adaEngine = null;
             try
             {
                 this.isGFIDSMode = Convert.ToBoolean(Registry.GetValue(@"HKEY_LOCAL_MACHINE\Software\" + ConfigurationManager.AppSettings["RegKeyURL"] + @"\GFIDS", "Enabled", 0));
-                Trace.WriteLine(string.Format("CacheFactory: IsGFIDSMode [{0}]", this.isGFIDSMode), this.CAT);
+                Trace.WriteLine(string.Format("CreateEngine: IsGFIDSMode [{0}]", this.isGFIDSMode), this.CAT);
                 if (isGFIDSMode)
                 {
                     adaEngine = new AdaEngineGFIDS();
@@ -231,11 +231,11 @@ namespace BradaTro.Ada.DE
                         Trace.WriteLine("Starting Cache Cleanup...", this.CAT);
 
                         // handle Person Cache
-                        List<DTCacheExpiry> expiredPersons = new List<DTCacheExpiry>();
+                        List<Person> expiredPersons = new List<Person>();
 
                         // Expired entries are gathered first and removed in a second loop, because
                         // changing personCache while enumerating it would break the enumeration.
-                        foreach (DTCacheExpiry person in this.personCache)
+                        foreach (Person person in this.personCache)
                         {
                             if (person.HasExpired(_expiryTime))
                             {
@@ -243,10 +243,8 @@ namespace BradaTro.Ada.DE
                             }
                         }
 
-                        foreach (DTCacheExpiry person in expiredPersons)
+                        foreach (Person p in expiredPersons)
                         {
-                            Person p = (Person)person;
-
                             // Before a person leaves the cache, their e-mail relations and both
                             // kinds of membership go with them. That way no relation points at a
                             // person who is missing from personCache.
@@ -276,9 +274,9 @@ namespace BradaTro.Ada.DE
                         expiredPersons.Clear();
 
                         // handle Group cache
-                        List<DTCacheExpiry> expiredGroups = new List<DTCacheExpiry>();
+                        List<Group> expiredGroups = new List<Group>();
 
-                        foreach (DTCacheExpiry group in this.groupCache)
+                        foreach (Group group in this.groupCache)
                         {
                             if (group.HasExpired(_expiryTime))
                             {
@@ -286,10 +284,8 @@ namespace BradaTro.Ada.DE
                             }
                         }
 
-                        foreach (DTCacheExpiry grp in expiredGroups)
+                        foreach (Group g in expiredGroups)
                         {
-                            Group g = (Group)grp;
-
                             // remove memberships also
                             this.RemoveFromPersonGroupCache(this.personGroupCache, PersonGroupMembershipSortCriteria.GroupID, this._comparePG_GroupID, g.ID);
                             this.RemoveFromPersonGroupCache(this.personNotInGroupCache, PersonGroupMembershipSortCriteria.GroupID, this._comparePG_GroupID, g.ID);
@@ -301,9 +297,9 @@ namespace BradaTro.Ada.DE
                         expiredGroups.Clear();
 
                         // deleteded person cache
-                        List<DTCacheExpiry> expiredPersonsDeleted = new List<DTCacheExpiry>();
+                        List<Person> expiredPersonsDeleted = new List<Person>();
 
-                        foreach (DTCacheExpiry person in this.personDeletedCache)
+                        foreach (Person person in this.personDeletedCache)
                         {
                             // Deleted-person entries use their own TTL, by default 120 and
                             // configurable through TTLDeletedPersonsCache. Persons and groups
@@ -314,9 +310,8 @@ namespace BradaTro.Ada.DE
                             }
                         }
 
-                        foreach (DTCacheExpiry person in expiredPersonsDeleted)
+                        foreach (Person p in expiredPersonsDeleted)
                         {
-                            Person p = (Person)person;
                             personDeletedCache.Remove(p);
                         }
                         
@@ -393,7 +388,7 @@ namespace BradaTro.Ada.DE
                     // The full list counts as fresh for _expiryTime minutes. For example, a fetch
                     // at 10:00 is served from cache until 10:10, and at 10:10:01 the engine is
                     // asked again.
-                    if (ts.TotalMinutes <= Convert.ToDouble(_expiryTime))
+                    if (ts.TotalMinutes <= _expiryTime)
                     {
                         Trace.WriteLine("GetAccounts: (all) from cache", this.CAT);
                         // return cache
@@ -420,7 +415,7 @@ namespace BradaTro.Ada.DE
             }
 
             // cache-miss
-            Person[] projectees = this._engine.GetAccounts(sStartsWith);
+            Person[] persons = this._engine.GetAccounts(sStartsWith);
             DateTime dtCreated = DateTime.Now;
 
             Trace.WriteLine("GetAccounts: resolved, adding to cache...", this.CAT);
@@ -429,9 +424,9 @@ namespace BradaTro.Ada.DE
             {
                 this._cacheLock.AcquireWriterLock(this._timeout);
 
-                foreach (Person projectee in projectees)
+                foreach (Person person in persons)
                 {
-                    this.AddPersonToCache(projectee, dtCreated);
+                    this.AddPersonToCache(person, dtCreated);
                 }
 
                 // The timestamp is set only after every person has been added under the same
@@ -452,7 +447,7 @@ namespace BradaTro.Ada.DE
             }
 
             Trace.WriteLine("GetAccounts: returning...", this.CAT);
-            return projectees;
+            return persons;
         }
 
         /// <summary>
@@ -461,16 +456,16 @@ namespace BradaTro.Ada.DE
         /// </summary>
         public Person[] GetAccountsByEmail(string sStartsWith)
         {
-            Person[] projectees = this._engine.GetAccountsByEmail(sStartsWith);
+            Person[] persons = this._engine.GetAccountsByEmail(sStartsWith);
             DateTime dtTimestamp = DateTime.Now;
 
             try
             {
                 this._cacheLock.AcquireWriterLock(this._timeout);
 
-                foreach (Person projectee in projectees)
+                foreach (Person person in persons)
                 {
-                    this.AddPersonToCache(projectee, dtTimestamp);
+                    this.AddPersonToCache(person, dtTimestamp);
                 }
             }
             catch (Exception e)
@@ -482,21 +477,21 @@ namespace BradaTro.Ada.DE
                 this._cacheLock.ReleaseWriterLock();
             }
 
-            return projectees;
+            return persons;
         }
 
         public Person[] GetAccountsByLoginName(string sStartsWith)
         {
-            Person[] projectees = this._engine.GetAccountsByLoginName(sStartsWith);
+            Person[] persons = this._engine.GetAccountsByLoginName(sStartsWith);
             DateTime dtTimestamp = DateTime.Now;
 
             try
             {
                 this._cacheLock.AcquireWriterLock(this._timeout);
 
-                foreach (Person projectee in projectees)
+                foreach (Person person in persons)
                 {
-                    this.AddPersonToCache(projectee, dtTimestamp);
+                    this.AddPersonToCache(person, dtTimestamp);
                 }
             }
             catch (Exception e)
@@ -508,7 +503,7 @@ namespace BradaTro.Ada.DE
                 this._cacheLock.ReleaseWriterLock();
             }
 
-            return projectees;
+            return persons;
         }
 
         public Person GetAccountByLoginName(String sUserName)
@@ -752,16 +747,16 @@ namespace BradaTro.Ada.DE
             if (personIDsByEmail != null && personIDsByEmail.Count > 0)
             {
                 // return person to a email resolve query
-                List<Person> person = new List<Person>();
+                List<Person> persons = new List<Person>();
 
                 foreach (string personID in personIDsByEmail)
                 {
                     Person p = this.GetUserInfoByID(personID);
-                    person.Add(p);
+                    persons.Add(p);
                 }
 
-                Trace.WriteLine("<<GetUsersByEmail: " + person.Count, this.CAT);
-                return person.ToArray();
+                Trace.WriteLine("<<GetUsersByEmail: " + persons.Count, this.CAT);
+                return persons.ToArray();
             }
 
             if (groupIDByEmail != null)
@@ -771,18 +766,18 @@ namespace BradaTro.Ada.DE
             }
 
             // last, if it was a cache miss perform a lookup directly into the engine
-            Person[] Prsn = this._engine.ResolveEmail(sEmail);
-            Trace.WriteLine(String.Format("GetUsersByEmail: found[{0}] person(s)", Prsn.Length), this.CAT);
+            Person[] resolved = this._engine.ResolveEmail(sEmail);
+            Trace.WriteLine(String.Format("GetUsersByEmail: found[{0}] person(s)", resolved.Length), this.CAT);
 
             DateTime dtTimestamp = DateTime.Now;
             // now try to add this to cache
-            if (Prsn.Length > 0)
+            if (resolved.Length > 0)
             {
                 Trace.WriteLine("GetUsersByEmail: adding to cache...", this.CAT);
                 try
                 {
                     this._cacheLock.AcquireWriterLock(this._timeout);
-                    foreach (Person p in Prsn)
+                    foreach (Person p in resolved)
                     {
                         this.AddPersonToCache(p, dtTimestamp);
                     }
@@ -797,7 +792,7 @@ namespace BradaTro.Ada.DE
                 }
             }
 
-            return Prsn;
+            return resolved;
         }
 
         /// <summary>

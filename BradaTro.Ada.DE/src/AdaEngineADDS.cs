@@ -285,7 +285,7 @@ namespace BradaTro.Ada.DE
             }
 
             string qualifiedDomainName = sUserName.Substring(0, iIndex);
-            string adoptedUserName = sUserName.Substring(iIndex + 1);
+            string accountName = sUserName.Substring(iIndex + 1);
 
             string root = string.Empty;
             NameValueCollection col = GetDomainsList();
@@ -330,7 +330,7 @@ namespace BradaTro.Ada.DE
 
                 using (oRoot = new DirectoryEntry(root))
                 using (DirectorySearcher adSearcher = new DirectorySearcher(oRoot,
-                                                                             "(&(objectCategory=user)(sAMAccountName=" + Utils.EscapeLdapFilter(adoptedUserName) + "))",
+                                                                             "(&(objectCategory=user)(sAMAccountName=" + Utils.EscapeLdapFilter(accountName) + "))",
                                                                              personPropsToLoad,
                                                                              searchScope)
                       )
@@ -373,7 +373,7 @@ namespace BradaTro.Ada.DE
             }
 
             string qualifiedDomainName = sGroupName.Substring(0, iIndex);
-            string adoptedGroupName = sGroupName.Substring(iIndex + 1);
+            string accountName = sGroupName.Substring(iIndex + 1);
             NameValueCollection col = GetDomainsList();
 
             for (iIndex = 0; iIndex < col.Count; iIndex++)
@@ -398,7 +398,7 @@ namespace BradaTro.Ada.DE
                 // domain that was looked up only serves to check the name.
                 using (DirectoryEntry oRoot = new DirectoryEntry(SearchRoot.Path + (Prefix.StartsWith("LDAP:")? string.Empty : "/" + qualifiedDomainName)))
                 using (DirectorySearcher oSearcher = new DirectorySearcher(oRoot,
-                                                                             "(&(objectCategory=group)(sAMAccountName=" + Utils.EscapeLdapFilter(adoptedGroupName) + "))",
+                                                                             "(&(objectCategory=group)(sAMAccountName=" + Utils.EscapeLdapFilter(accountName) + "))",
                                                                              groupPropsToLoad,
                                                                              searchScope)
                       )
@@ -533,9 +533,9 @@ namespace BradaTro.Ada.DE
                         // push down to a recursive LDAP query for group members
                         // note that the DN on this node are escaped with a single back slash: '\/'. 
                         // When we the recursive query the DN, the double back slashes need to be taken into account
-                        string noteStr = memberNode.Replace("/", @"\/");
+                        string escapedNode = memberNode.Replace("/", @"\/");
 
-                        root = Prefix + @"/" + noteStr;
+                        root = Prefix + @"/" + escapedNode;
 
                         DirectoryEntry member = new DirectoryEntry(root);
 
@@ -603,21 +603,21 @@ namespace BradaTro.Ada.DE
 
         protected override Person CreatePersonFromSearchResult(SearchResult srchRes)
         {
-            Person x = new Person();
+            Person person = new Person();
 
             if (srchRes.Properties["displayName"] != null && srchRes.Properties["displayName"].Count > 0)
             {
-                x.DisplayName = srchRes.Properties["displayName"][0].ToString();
+                person.DisplayName = srchRes.Properties["displayName"][0].ToString();
             }
             else
             {
-                x.DisplayName = srchRes.Properties["cn"][0].ToString();
+                person.DisplayName = srchRes.Properties["cn"][0].ToString();
             }
 
-            x.ID = Utils.ConvertHexToString((System.Array)srchRes.Properties["objectGUID"][0]);
+            person.ID = Utils.ConvertHexToString((System.Array)srchRes.Properties["objectGUID"][0]);
 
             // create the NT4 username as: <domain>\<sAMAccountName>
-            x.UserName = string.Empty;
+            person.UserName = string.Empty;
             
             if (srchRes.Properties["distinguishedName"] != null)
             {
@@ -631,32 +631,32 @@ namespace BradaTro.Ada.DE
 
                 if (col[encodedDomain] != null)
                 {
-                    x.UserName = col[encodedDomain] + "\\";
+                    person.UserName = col[encodedDomain] + "\\";
                 }
                 else
                 {
                     // When a domain is not in the cache, the prefix becomes "UNKNOWN\" rather than
                     // failing the whole conversion.
-                    x.UserName = "UNKNOWN\\";
+                    person.UserName = "UNKNOWN\\";
                 }
             }
             
             if (srchRes.Properties["sAMAccountName"] != null && srchRes.Properties["sAMAccountName"].Count > 0)
             {
-                x.UserName += srchRes.Properties["sAMAccountName"][0].ToString();
+                person.UserName += srchRes.Properties["sAMAccountName"][0].ToString();
             }
             else
             {
-                x.UserName += srchRes.Properties["cn"][0].ToString();
+                person.UserName += srchRes.Properties["cn"][0].ToString();
             }
 
             if (srchRes.Properties["mail"] != null && srchRes.Properties["mail"].Count > 0)
             {
-                x.Mail = srchRes.Properties["mail"][0].ToString();
+                person.Mail = srchRes.Properties["mail"][0].ToString();
             }
             else
             {
-                x.Mail = string.Empty;
+                person.Mail = string.Empty;
             }
 
             if (srchRes.Properties["proxyAddresses"] != null)
@@ -669,33 +669,33 @@ namespace BradaTro.Ada.DE
                     {
                         // Only SMTP proxy addresses are kept, lower-cased and with the "smtp:"
                         // prefix removed. Both primary "SMTP:" and secondary addresses match.
-                        x.ProxyEmails.Add(pmail.Substring("smtp:".Length));
+                        person.ProxyEmails.Add(pmail.Substring("smtp:".Length));
                     }
                 }
             }
 
-            return x;
+            return person;
         }
 
         protected override Person CreatePersonFromDirEntry(DirectoryEntry entry)
         {
-            Person pratt = new Person();
+            Person person = new Person();
 
             // Here the ID comes from NativeGuid, while search results build it from objectGUID
             // bytes. The persons dictionary relies on both forms being equal.
-            pratt.ID = entry.NativeGuid;
+            person.ID = entry.NativeGuid;
 
             if (entry.Properties["displayName"] != null && entry.Properties["displayName"].Count > 0)
             {
-                pratt.DisplayName = entry.Properties["displayName"][0].ToString();
+                person.DisplayName = entry.Properties["displayName"][0].ToString();
             }
             else
             {
-                pratt.DisplayName = entry.Properties["cn"][0].ToString();
+                person.DisplayName = entry.Properties["cn"][0].ToString();
             }
 
             // create the NT4 username as: <domain>\<sAMAccountName>
-            pratt.UserName = string.Empty;
+            person.UserName = string.Empty;
 
             if (entry.Properties["distinguishedName"] != null)
             {
@@ -706,30 +706,30 @@ namespace BradaTro.Ada.DE
 
                 if (col[encodedDomain] != null)
                 {
-                    pratt.UserName = col[encodedDomain] + "\\";
+                    person.UserName = col[encodedDomain] + "\\";
                 }
                 else
                 {
-                    pratt.UserName = "UNKNOWN\\";
+                    person.UserName = "UNKNOWN\\";
                 }
             }
 
             if (entry.Properties["sAMAccountName"] != null && entry.Properties["sAMAccountName"].Count > 0)
             {
-                pratt.UserName += entry.Properties["sAMAccountName"][0].ToString();
+                person.UserName += entry.Properties["sAMAccountName"][0].ToString();
             }
             else
             {
-                pratt.UserName += entry.Properties["cn"][0].ToString();
+                person.UserName += entry.Properties["cn"][0].ToString();
             }
 
             if (entry.Properties["mail"] != null && entry.Properties["mail"].Count > 0)
             {
-                pratt.Mail = entry.Properties["mail"][0].ToString();
+                person.Mail = entry.Properties["mail"][0].ToString();
             }
             else
             {
-                pratt.Mail = string.Empty;
+                person.Mail = string.Empty;
             }
 
             if (entry.Properties["proxyAddresses"] != null)
@@ -740,12 +740,12 @@ namespace BradaTro.Ada.DE
 
                     if (pmail.StartsWith("smtp:"))
                     {
-                        pratt.ProxyEmails.Add(pmail.Substring("smtp:".Length));
+                        person.ProxyEmails.Add(pmail.Substring("smtp:".Length));
                     }
                 }
             }
 
-            return pratt;
+            return person;
         }
 
         protected override Group CreateGroupFromSearchResult(SearchResult entry)

@@ -391,9 +391,9 @@ namespace BradaTro.Ada.DE
                 {
                     searcher.PageSize = 100;
 
-                    using (SearchResultCollection searchReslut = searcher.FindAll())
+                    using (SearchResultCollection searchResult = searcher.FindAll())
                     {
-                        foreach (SearchResult result in searchReslut)
+                        foreach (SearchResult result in searchResult)
                         {
                             // A person that fails to convert is logged and skipped, while a
                             // failure of the search itself is rethrown below.
@@ -438,9 +438,9 @@ namespace BradaTro.Ada.DE
                 {
                     searcher.PageSize = 100;
 
-                    using (SearchResultCollection searchReslut = searcher.FindAll())
+                    using (SearchResultCollection searchResult = searcher.FindAll())
                     {
-                        foreach (SearchResult result in searchReslut)
+                        foreach (SearchResult result in searchResult)
                         {
                             // Unlike FindPerson, a single failing result here aborts the whole
                             // search and is rethrown.

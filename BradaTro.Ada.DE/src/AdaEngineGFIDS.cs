@@ -318,8 +318,6 @@ namespace BradaTro.Ada.DE
 
             result.GroupName = entry.GetProperty("name");
 
-            entry.GetProperty("displayName");
-
             result.DisplayName = entry.GetProperty("displayName");
             if (string.IsNullOrEmpty(result.DisplayName))
             {

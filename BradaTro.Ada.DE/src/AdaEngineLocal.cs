@@ -183,13 +183,12 @@ namespace BradaTro.Ada.DE
 				System.Diagnostics.Trace.WriteLine("GetGCRoot", _cat);
 				// "GC:" enumerates global catalog roots; the first child is taken as the search
 				// root.
-				using (DirectoryEntry dn = new DirectoryEntry("GC:"))
+				using (DirectoryEntry gc = new DirectoryEntry("GC:"))
 				{
-					IEnumerator ie = dn.Children.GetEnumerator();
+					IEnumerator ie = gc.Children.GetEnumerator();
 					// If there are no children, Current throws, and the error is wrapped below.
 					ie.MoveNext();
 					DirectoryEntry result = (DirectoryEntry) ie.Current;
-					dn.Dispose();
 					return result;
 				}
 			}

@@ -11,9 +11,9 @@ namespace BradaTro.Ada.DE
             // result is twice the input length.
             StringBuilder sb = new StringBuilder(hexArray.Length);
 
-            foreach (byte index in hexArray)
+            foreach (byte value in hexArray)
             {
-                sb.AppendFormat("{0:x2}", index);
+                sb.AppendFormat("{0:x2}", value);
             }
 
             return sb.ToString();

@@ -5,8 +5,8 @@ using System.Collections;
 namespace BradaTro.Ada.DE.Internal
 {
     /// <summary>
-    /// The message refers to the MultiSort class and typeOfEnum; these names do not appear in the
-    /// code shown here.
+    /// Thrown by the MultipleIndexedList constructor when its sort-order type is not an enum; the
+    /// message calls the class MultiSort and the argument typeOfEnum.
     /// </summary>
     public class EnumeratorTypeExpectedException : ApplicationException
     {
