@@ -41,7 +41,7 @@ namespace ExportSQLRawDataTool
         private Int32 exportedFolderBatch = 5000;
 
         /// <summary>
-        /// Initializes a new instance of the DataStore object
+        /// Initializes a new instance of the DatabaseStore object
         /// </summary>
         public DatabaseStore()
         {

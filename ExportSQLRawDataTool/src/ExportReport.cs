@@ -13,7 +13,7 @@ namespace ExportSQLRawDataTool
         private StreamWriter streamWriter;
 
         /// <summary>
-        /// Initializes a new instance of the MessageReport object
+        /// Initializes a new instance of the ExportReport object
         /// </summary>
         /// <param name="filePath">The target file path</param>
         public ExportReport(string filePath)

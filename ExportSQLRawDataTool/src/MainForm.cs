@@ -460,11 +460,11 @@ namespace ExportSQLRawDataTool
             Settings.Default.SourceSQLFSFolder = lastSelectedSQLFSPath;
             if (lastSelectedSQLFSPath.IndexOf(comboDbs.Text) > 2)
             {
-                var selectFSButtondbIndex = lastSelectedSQLFSPath.IndexOf(comboDbs.Text);
+                var dbNameIndex = lastSelectedSQLFSPath.IndexOf(comboDbs.Text);
                 // Cuts before the separator that precedes the name. Example: "E:\FS\Sales\Binary"
                 // with db "Sales" remembers "E:\FS".
-                lastSelectedSQLFSPath = lastSelectedSQLFSPath.Substring(0, selectFSButtondbIndex - 1);
-                if (autocomplete && sqlFSSelectedPath.IndexOf(binaryFolder, selectFSButtondbIndex + comboDbs.Text.Length) == -1)
+                lastSelectedSQLFSPath = lastSelectedSQLFSPath.Substring(0, dbNameIndex - 1);
+                if (autocomplete && sqlFSSelectedPath.IndexOf(binaryFolder, dbNameIndex + comboDbs.Text.Length) == -1)
                 {
                     sqlFSSelectedPath = Path.Combine(sqlFSSelectedPath, binaryFolder);
                 }
@@ -508,19 +508,18 @@ namespace ExportSQLRawDataTool
         /// </summary>
         private void LoadSavedSettings()
         {
-            if (ExportSQLRawDataTool.Properties.Settings.Default.UpgradeRequired)
+            if (Settings.Default.UpgradeRequired)
             {
-                ExportSQLRawDataTool.Properties.Settings.Default.Upgrade();
+                Settings.Default.Upgrade();
             }
-            ExportSQLRawDataTool.Properties.Settings.Default.Reload();
-            ExportSQLRawDataTool.Properties.Settings.Default.UpgradeRequired = false;
-            string lastSelectedDatabase = ExportSQLRawDataTool.Properties.Settings.Default.SQLDatabase;
+            Settings.Default.Reload();
+            Settings.Default.UpgradeRequired = false;
+            string lastSelectedDatabase = Settings.Default.SQLDatabase;
 
-            if (ExportSQLRawDataTool.Properties.Settings.Default.SQLServer.Length > 0)
+            if (Settings.Default.SQLServer.Length > 0)
             {
-                ServerSettings sSettings = new ServerSettings();
                 // preload definitions
-                bool windowsAuthentication = ExportSQLRawDataTool.Properties.Settings.Default.WindowsAuthentication.Equals(bool.TrueString);
+                bool windowsAuthentication = Settings.Default.WindowsAuthentication.Equals(bool.TrueString);
                 // No password is stored, so SQL authentication restarts with an empty password; a
                 // failed test is ignored and leaves the server box empty.
                 connection = new ConnectionManager(Settings.Default.SQLServer, "", windowsAuthentication,
@@ -563,7 +562,7 @@ namespace ExportSQLRawDataTool
 
         private void MainForm_FormClosing(object sender, FormClosingEventArgs e)
         {
-            ExportSQLRawDataTool.Properties.Settings.Default.Save();
+            Settings.Default.Save();
         }
         #endregion
     }

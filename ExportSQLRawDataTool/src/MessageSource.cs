@@ -123,7 +123,7 @@ namespace ExportSQLRawDataTool
 						MAUser user = new MAUser();
 						if (ownersToExport.Count == 1)
 						{
-							user = ownersToExport.First<KeyValuePair<string, MAUser>>().Value;
+							user = ownersToExport.First().Value;
 							Trace.WriteLine(String.Format("Processing message {0} (owner {2})compressed={1}, succeeded", messageId, isCompressedData, user.Email), CAT);
 						}
 						else
@@ -680,7 +680,7 @@ namespace ExportSQLRawDataTool
 			}
 
 			// Look if any users of owners list is a legitimate recipient
-			foreach(KeyValuePair<string,MAUser> owner in ownersToExport.ToList<KeyValuePair<string,MAUser>>())
+			foreach(KeyValuePair<string,MAUser> owner in ownersToExport.ToList())
 			{
 				bool isAnActualReciepient = false;
 				// Compares the lower-cased address to the key, which MAUser.Email stores
@@ -844,7 +844,7 @@ namespace ExportSQLRawDataTool
 		/// <summary>
 		/// Only the message stream is owned here; the parameter is not used.
 		/// </summary>
-		void Dispose(bool p)
+		void Dispose(bool disposing)
 		{
 			if (emlStream != null)
 			{

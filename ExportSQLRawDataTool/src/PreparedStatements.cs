@@ -3,7 +3,7 @@ namespace ExportSQLRawDataTool
     using System.Data.SqlClient;
 
     /// <summary>
-    /// PrepredStatement for optimized query access plans
+    /// PreparedStatements for optimized query access plans
     /// </summary>
     public class PreparedStatements
     {

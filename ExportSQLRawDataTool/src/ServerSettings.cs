@@ -49,9 +49,6 @@ namespace ExportSQLRawDataTool
             serverListThread.Start();
         }
 
-        private object eventi = new object();
-
-
         private void LoadServersCompleted(object sender, EventArgs e)
         {
             // With no servers found and the list open, the "Loading" placeholder is removed in
